@@ -13,7 +13,7 @@ namespace AppuntamentiSync
                 // The sync object is built before any output, so a failure constructing it skips
                 // the banner.
                 SynchronizationNS.SynchronizationClass swC = new SynchronizationNS.SynchronizationClass();
-                Console.WriteLine("Sincronizzazione calendario in corsoasd");
+                Console.WriteLine("Sincronizzazione calendario in corso");
                 Console.WriteLine("DB: " + Settings.Default.StringaDB);
 
                 Console.WriteLine("WebServices : ");

@@ -529,7 +529,7 @@ namespace SynchronizationNS
                         // The server message is compared case-insensitively with "success". The
                         // hash is fetched only after a successful add.
                         if(risultato.ToLower().Equals("success"))
-                            nuovohash = OttieniHashContatto(UsernameSM, PasswordSM, UsernameSM, nuovoGuid);
+                            nuovohash = OttieniHashContatto(UsernameSM, PasswordSM, EmailSM, nuovoGuid);
                     }
                 }
             }
@@ -1052,14 +1052,13 @@ namespace SynchronizationNS
                         // for that event.
                         if (!MyStruct[i1].Hash.Equals(ListaAppuntementi[indexSM].hash))
                         {
-                            // The update path reads the text from the "Descrizione" key.
                             string[][] myResult = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, MyStruct[i1].Guid);
                             for (int i = 0; i < myResult[0].Length; i++)
                             {
                                 if (myResult[0][i] == "startDate") startDate = DateTime.ParseExact(myResult[1][i], "MM/dd/yyyy HH:mm:ss", new CultureInfo("en-US"));
                                 else if (myResult[0][i] == "subject") subject = myResult[1][i];
                                 else if (myResult[0][i] == "endDate") endDate = DateTime.ParseExact(myResult[1][i], "MM/dd/yyyy HH:mm:ss", new CultureInfo("en-US"));
-                                else if (myResult[0][i] == "Descrizione") descrizione = myResult[1][i];
+                                else if (myResult[0][i] == "description") descrizione = myResult[1][i];
                                 else if (myResult[0][i] == "recurring") recurring = MyFunction.parseBoolNoError(myResult[1][i]);
                                 else if (myResult[0][i] == "daily") daily = MyFunction.parseBoolNoError(myResult[1][i]);
                                 else if (myResult[0][i] == "weekly") weekly = MyFunction.parseBoolNoError(myResult[1][i]);
@@ -1140,8 +1139,6 @@ namespace SynchronizationNS
                     }
                     else
                     {
-                        // The insert path reads the text from the "description" key, not
-                        // "Descrizione".
                         string[][] myResult = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, MyStruct[i1].Guid);
                         for (int i = 0; i < myResult[0].Length; i++)
                         {
@@ -1470,10 +1467,9 @@ namespace SynchronizationNS
                         string[] key = { "subject", "location", "startDate","endDate", "description" };
                         string[] val = { Oggetto, Luogo, strInizio, strFine, Descrizione };
                         nuovoGuid = Guid.NewGuid().ToString("N");
-                        // The add result is not checked. The hash is read under UsernameSM as
-                        // owner, while the add used EmailSM.
+                        // The add result is not checked.
                         AggiungiCalendario(UsernameSM, PasswordSM, EmailSM, key, val, nuovoGuid);
-                        nuovohash = OttieniHashCalendario(UsernameSM, PasswordSM, UsernameSM, nuovoGuid);
+                        nuovohash = OttieniHashCalendario(UsernameSM, PasswordSM, EmailSM, nuovoGuid);
                     }
                 }
             }
@@ -1518,7 +1514,7 @@ namespace SynchronizationNS
 
                         nuovoGuid = Guid.NewGuid().ToString("N");
                         AggiungiCalendario(UsernameSM, PasswordSM, EmailSM, key, val, nuovoGuid);
-                        nuovohash = OttieniHashCalendario(UsernameSM, PasswordSM, UsernameSM, nuovoGuid);
+                        nuovohash = OttieniHashCalendario(UsernameSM, PasswordSM, EmailSM, nuovoGuid);
                     }
                 }
             }
