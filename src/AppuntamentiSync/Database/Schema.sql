@@ -16,8 +16,8 @@ CREATE TABLE Appuntamenti (
     Subject NVARCHAR(255),
     Inizio DATETIME,
     Fine DATETIME,
-    Descrizione NVARCHAR(MAX),
-    RecurranceRule NVARCHAR(MAX),
+    Descrizione NVARCHAR(4000),
+    RecurranceRule NVARCHAR(4000),
     Guid NVARCHAR(255),
     Hash NVARCHAR(255)
 );
@@ -46,7 +46,7 @@ CREATE TABLE Sopralluoghi (
 CREATE TABLE Configurazione (
     Id_Configurazione INT IDENTITY(1,1) PRIMARY KEY,
     Nome NVARCHAR(255),
-    Valore NVARCHAR(MAX)
+    Valore NVARCHAR(4000)
 );
 
 CREATE TABLE Diario (
@@ -54,7 +54,7 @@ CREATE TABLE Diario (
     Id_Sinistro INT,
     Id_Utente INT,
     Data DATETIME,
-    Descrizione NVARCHAR(MAX),
-    Note NVARCHAR(MAX),
+    Descrizione NVARCHAR(4000),
+    Note NVARCHAR(4000),
     Tipo NVARCHAR(50)
 );
