@@ -30,10 +30,10 @@ namespace AppuntamentiSync.Tests
         public static void Query(string sql, params object[] nameValue) => MyFunction.EseguiQueryParameters(sql, Parametri(nameValue), StringaDB);
 
         /// <summary>A new Utenti row; returns its Id_Utente.</summary>
-        public static string NuovoUtente(bool sincronizza, string username = "perito@example.it", string password = "perito")
+        public static string NuovoUtente(bool sincronizza, string username = "perito@example.it", string password = "perito", string email = null)
         {
             Query("INSERT INTO Utenti (UsernameSM, PasswordSM, EmailSM, SincronizzaSM) VALUES (@u, @p, @e, @s)",
-                "@u", username, "@p", password, "@e", username, "@s", sincronizza);
+                "@u", username, "@p", password, "@e", email ?? username, "@s", sincronizza);
             return Scalar("SELECT MAX(Id_Utente) FROM Utenti");
         }
     }
