@@ -56,7 +56,7 @@ namespace AppuntamentiSync.Tests
         [Fact]
         public void AggiornaCalendarioDaSM_ALL_RemovesDuplicatesDeletesMissingUpdatesAndInserts()
         {
-            Query("UPDATE Utenti SET SincronizzaSM=0");
+            Query("UPDATE Utenti SET SincronizzaSM=@s", "@s", false);
             Query("DELETE FROM Configurazione WHERE Nome=@n", "@n", "EliminaAncheSopralluogo");
             Query("INSERT INTO Configurazione (Nome, Valore) VALUES (@n, @v)", "@n", "EliminaAncheSopralluogo", "@v", "1");
             string utente = NuovoUtente(true, User, Password, agenda);
