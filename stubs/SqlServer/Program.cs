@@ -226,8 +226,7 @@ class Tds
                 {
                     if (reader.FieldCount == 0) continue;
                     results = true;
-                    WriteResult(w, reader);
-                    w.Done(rpc ? (byte)0xFF : (byte)0xFD, DoneMore | DoneCount, ResultRows);
+                    w.Done(rpc ? (byte)0xFF : (byte)0xFD, DoneMore | DoneCount, WriteResult(w, reader));
                 } while (reader.NextResult());
                 if (!results && reader.RecordsAffected >= 0)
                     w.Done(rpc ? (byte)0xFF : (byte)0xFD, DoneMore | DoneCount, reader.RecordsAffected);
@@ -245,11 +244,9 @@ class Tds
 
     enum Column { Int, Bit, DateTime, NVarChar }
 
-    long ResultRows;
-
     // COLMETADATA and ROW tokens: BIT columns as bit, integer columns as int, DATETIME columns as
-    // datetime, everything else as nvarchar.
-    void WriteResult(Writer w, SqliteDataReader reader)
+    // datetime, everything else as nvarchar. Returns the number of rows.
+    static int WriteResult(Writer w, SqliteDataReader reader)
     {
         int count = reader.FieldCount;
         string[] declared = new string[count];
@@ -312,7 +309,7 @@ class Tds
                 }
             }
         }
-        ResultRows = rows.Count;
+        return rows.Count;
     }
 
     class Reader
