@@ -85,7 +85,7 @@ class Tds
                     if (message == null) return;
                     if (type == PreLogin) Send(PreLoginReply());
                     else if (type == Login7) Send(LoginReply(message));
-                    else if (type == Batch) Send(Execute(Encoding.Unicode.GetString(message, Headers(message), message.Length - Headers(message)), new List<(string, object)>(), false));
+                    else if (type == Batch) Send(Execute(Encoding.Unicode.GetString(message.AsSpan(Headers(message))), new List<(string, object)>(), false));
                     else if (type == Rpc) Send(ExecuteRpc(message));
                     else if (type == Attention) Send(new Writer().Done(0xFD, DoneAttention, 0).ToArray());
                     else throw new InvalidDataException("unsupported packet type " + type);
@@ -115,17 +115,7 @@ class Tds
         }
     }
 
-    bool ReadExactly(byte[] buffer)
-    {
-        int read = 0;
-        while (read < buffer.Length)
-        {
-            int n = stream.Read(buffer, read, buffer.Length - read);
-            if (n == 0) return false;
-            read += n;
-        }
-        return true;
-    }
+    bool ReadExactly(byte[] buffer) => stream.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false) == buffer.Length;
 
     // A reply split into packets no larger than the negotiated size.
     void Send(byte[] data)
