@@ -748,9 +748,9 @@ namespace SynchronizationNS
                     string subject1 = "";
                     bool recurring1 = false;
 
-                    // Every guid in the group is read in turn, so the reference fields end up
-                    // holding the values of the last guid read.
-                    foreach(var calguied in grp.guids)
+                    // Only the first guid, the one the loop below keeps, is read into the
+                    // reference fields.
+                    foreach(var calguied in grp.guids.Take(1))
                     {
                         string[][] myResultDoppi = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, calguied);
                         for (int iq = 0; iq < myResultDoppi[0].Length; iq++)
@@ -761,7 +761,7 @@ namespace SynchronizationNS
                             if (myResultDoppi[0][iq] == "startDate") startDate = DateTime.ParseExact(myResultDoppi[1][iq], "MM/dd/yyyy HH:mm:ss", new CultureInfo("en-US"));
                             else if (myResultDoppi[0][iq] == "subject") subject = myResultDoppi[1][iq];
                             else if (myResultDoppi[0][iq] == "endDate") endDate = DateTime.ParseExact(myResultDoppi[1][iq], "MM/dd/yyyy HH:mm:ss", new CultureInfo("en-US"));
-                            else if (myResultDoppi[0][iq] == "Descrizione") descrizione = myResultDoppi[1][iq];
+                            else if (myResultDoppi[0][iq] == "description") descrizione = myResultDoppi[1][iq];
                             else if (myResultDoppi[0][iq] == "recurring") recurring = MyFunction.parseBoolNoError(myResultDoppi[1][iq]);
                             else if (myResultDoppi[0][iq] == "daily") daily = MyFunction.parseBoolNoError(myResultDoppi[1][iq]);
                             else if (myResultDoppi[0][iq] == "weekly") weekly = MyFunction.parseBoolNoError(myResultDoppi[1][iq]);
@@ -789,10 +789,10 @@ namespace SynchronizationNS
                             if (myResultDoppi[0][iq] == "startDate") startDate1 = DateTime.ParseExact(myResultDoppi[1][iq], "MM/dd/yyyy HH:mm:ss", new CultureInfo("en-US"));
                             else if (myResultDoppi[0][iq] == "subject") subject1 = myResultDoppi[1][iq];
                             else if (myResultDoppi[0][iq] == "endDate") endDate1 = DateTime.ParseExact(myResultDoppi[1][iq], "MM/dd/yyyy HH:mm:ss", new CultureInfo("en-US"));
-                            else if (myResultDoppi[0][iq] == "Descrizione") descrizione1 = myResultDoppi[1][iq];
+                            else if (myResultDoppi[0][iq] == "description") descrizione1 = myResultDoppi[1][iq];
                             else if (myResultDoppi[0][iq] == "recurring") recurring1 = MyFunction.parseBoolNoError(myResultDoppi[1][iq]);
                         }
-                        // A guid is deleted only when start, subject, end, Descrizione and the
+                        // A guid is deleted only when start, subject, end, description and the
                         // recurring flag all match the reference. Same-hash events that differ in
                         // any of these are kept.
                         if (startDate1.Equals(startDate)) {
@@ -1159,7 +1159,7 @@ namespace SynchronizationNS
                             else if (myResult[0][i] == "nthday") nthday = MyFunction.parseIntNoError(myResult[1][i]);
                             else if (myResult[0][i] == "setpos") setpos = MyFunction.parseIntNoError(myResult[1][i]);
                             else if (myResult[0][i] == "until")
-                                until = DateTime.ParseExact(myResult[1][i], "MM/dd/yyyy HH:mm:ss", new CultureInfo("en-US"));
+                                until = MyFunction.parseDateTimeNoError(myResult[1][i]);
                         }
 
                         try
@@ -1507,8 +1507,8 @@ namespace SynchronizationNS
                         string[] key = { "subject", "location", "startDate", "endDate", "description","recurring","daily", "weekly", "monthly","yearly","monthyear",
                         "interval","occurrences","dayofmonth","daysofweek","nthday","setpos","until"
                         };
-                        // until.ToString() follows the current culture, whereas the insert path
-                        // reads "until" back with a fixed en-US pattern.
+                        // until.ToString() follows the current culture, the one in which the sync
+                        // reads "until" back.
                         string[] val = { Oggetto, Luogo, strInizio, strFine, Descrizione, recurring.ToString(),daily.ToString(),weekly.ToString(),monthly.ToString(), yearly.ToString(), monthyear.ToString(), interval.ToString(), occurrences.ToString(),
                         dayofmonth.ToString(), daysofweek.ToString(), nthday.ToString(), setpos.ToString(), until.ToString()};
 
@@ -1593,7 +1593,9 @@ namespace SynchronizationNS
                         // The edit is a delete followed by an add under the same guid. The next
                         // sync then sees a new hash for that guid.
                         EliminaCalendario(UsernameSM, PasswordSM, EmailSM, GuidAppuntamento);
-                        AggiungiCalendario(UsernameSM, PasswordSM, EmailSM, key, val, GuidAppuntamento);
+                        // The server's own "guid" entry is left out, since AggiungiCalendario
+                        // appends the guid itself.
+                        AggiungiCalendario(UsernameSM, PasswordSM, EmailSM, key.Where(k => k != "guid").ToArray(), val.Where((v, n) => key[n] != "guid").ToArray(), GuidAppuntamento);
                         nuovohash = OttieniHashCalendario(UsernameSM, PasswordSM, EmailSM, GuidAppuntamento);
                     }
                 }
@@ -1689,7 +1691,9 @@ namespace SynchronizationNS
                             else if (myResult[0][i] == "until") val[i] = until.ToString();
                         }
                         EliminaCalendario(UsernameSM, PasswordSM, EmailSM, GuidAppuntamento);
-                        AggiungiCalendario(UsernameSM, PasswordSM, EmailSM, key, val, GuidAppuntamento);
+                        // The server's own "guid" entry is left out, since AggiungiCalendario
+                        // appends the guid itself.
+                        AggiungiCalendario(UsernameSM, PasswordSM, EmailSM, key.Where(k => k != "guid").ToArray(), val.Where((v, n) => key[n] != "guid").ToArray(), GuidAppuntamento);
                         nuovohash = OttieniHashCalendario(UsernameSM, PasswordSM, EmailSM, GuidAppuntamento);
                     }
                 }

@@ -129,7 +129,15 @@ namespace AppuntamentiSync.Tests
             string utente = NuovoUtente(true, User, Password, agenda);
             DateTime inizio = new DateTime(2026, 3, 2, 9, 0, 0), fine = inizio.AddMinutes(90), fino = new DateTime(2026, 12, 31, 0, 0, 0);
             // recurring, daily, weekly, monthly, yearly, monthyear, interval, occurrences, dayofmonth, daysofweek, nthday, setpos, until
-            sync.SalvaNuovoEvento(utente, "Giornaliero", "", "", inizio, fine, true, true, false, false, false, 0, 2, 0, 0, 0, 0, 0, fino);
+            // "until" is written and read back in the user's culture, here "31/12/2026 00:00:00".
+            CultureInfo cultura = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("it-IT");
+            try
+            {
+                sync.SalvaNuovoEvento(utente, "Giornaliero", "", "", inizio, fine, true, true, false, false, false, 0, 2, 0, 0, 0, 0, 0, fino);
+                sync.AggiornaCalendarioDaSM(utente, "");
+            }
+            finally { CultureInfo.CurrentCulture = cultura; }
             sync.SalvaNuovoEvento(utente, "Settimanale", "", "", inizio, fine, true, false, true, false, false, 0, 1, 5, 0, 42, 0, 0, new DateTime());
             sync.SalvaNuovoEvento(utente, "MensileGiorno", "", "", inizio, fine, true, false, false, true, false, 0, 1, 0, 15, 0, 0, 0, new DateTime());
             sync.SalvaNuovoEvento(utente, "MensileNesimo", "", "", inizio, fine, true, false, false, true, false, 0, 1, 0, 0, 2, 3, 0, new DateTime());
