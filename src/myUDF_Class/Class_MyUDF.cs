@@ -69,9 +69,8 @@ namespace myUDF_Class
             if (cNewName.Length > 0) 
             {
                 // Keeps the extension from the last dot, e.g. ("photo.v2.png", "A17") gives
-                // "A17.png". A name with no dot makes LastIndexOf return -1, and Substring then
-                // throws.
-                return cNewName + cNomeFile.Substring(cNomeFile.LastIndexOf("."));
+                // "A17.png". A name with no dot gives the new name alone.
+                return cNewName + (cNomeFile.LastIndexOf(".") >= 0 ? cNomeFile.Substring(cNomeFile.LastIndexOf(".")) : "");
             } 
             else 
             {
@@ -92,9 +91,9 @@ namespace myUDF_Class
                 {
                     // Used when nothing survives the filter, e.g. an empty name or one made only
                     // of accented letters. The extension is always .jpg, whatever the upload was.
-                    // "hh" is the 12-hour clock, so 14:05:09 on 3 March 2024 gives
-                    // "20240303020509.jpg".
-                    cReturn = System.DateTime.Now.ToString("yyyyMMddhhmmss") + ".jpg";
+                    // "HH" is the 24-hour clock, so 14:05:09 on 3 March 2024 gives
+                    // "20240303140509.jpg".
+                    cReturn = System.DateTime.Now.ToString("yyyyMMddHHmmss") + ".jpg";
                 }        
                 return cReturn;
             }
@@ -175,7 +174,7 @@ namespace myUDF_Class
                 {
                     cReturn = "FileHTML.gif";
                 }
-                if (cFile.IndexOf(".HTM") > 0)
+                else if (cFile.IndexOf(".HTM") > 0)
                 {
                     cReturn = "FileHTML.png";
                 }

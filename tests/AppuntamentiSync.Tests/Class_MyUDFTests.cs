@@ -24,6 +24,7 @@ namespace AppuntamentiSync.Tests
         {
             Assert.Equal("myfile1.png", udf.NomalizzaNomeFile("my file(1).png"));
             Assert.Equal("A17.png", udf.NomalizzaNomeFile("photo.v2.png", "A17"));
+            Assert.Equal("A17", udf.NomalizzaNomeFile("LEGGIMI", "A17"));
             Assert.Matches(@"^\d{14}\.jpg$", udf.NomalizzaNomeFile("àèì"));
         }
 
