@@ -32,6 +32,7 @@ namespace AppuntamentiSync
             catch (Exception e)
             {
                 Console.WriteLine("There was an exception: " + e.ToString());
+                Environment.ExitCode = 1;
                 // The error path always waits for a key, even when WaitForAction is off, so the
                 // message stays visible.
                 Console.ReadKey();
