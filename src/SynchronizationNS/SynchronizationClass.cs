@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
-using SM = SynchronizationNS;
 using MyFunction_Class;
 using AppuntamentiSync;
 using System.Linq;
@@ -13,7 +12,6 @@ using AppuntamentiSync.smartermail.svcuseradmin;
 using AppuntamentiSync.smartermail.svcoutlookaddin;
 using Telerik.Web.UI;
 using smartermail = AppuntamentiSync.smartermail;
-using Settings1 = AppuntamentiSync.Properties.Settings;
 
 namespace SynchronizationNS
 {
@@ -79,7 +77,7 @@ namespace SynchronizationNS
         public string EliminaContatto(string UtenteID, string guid)
         {
             string ret = "ERRORE";
-            string StringaDB = Settings1.Default.StringaDB;
+            string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             // The list is created again here, so it holds only @Id_Utente for the four lookups
             // below.
@@ -126,7 +124,7 @@ namespace SynchronizationNS
         public Dictionary<string, string> OttieniContatto(string UtenteID, string guid)
         {
             Dictionary<string, string> ret = new Dictionary<string, string>();
-            string StringaDB = Settings1.Default.StringaDB;
+            string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
             bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
@@ -185,7 +183,7 @@ namespace SynchronizationNS
         public Dictionary<string, string> RichiediContatti(string UtenteID)
         {
             Dictionary<string, string> ret = new Dictionary<string, string>();
-            string StringaDB = Settings1.Default.StringaDB;
+            string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
             bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
@@ -482,7 +480,7 @@ namespace SynchronizationNS
         {
             if (Utente.Length == 0)
                 return -98;
-            string StringaDB = Settings1.Default.StringaDB;
+            string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", Utente));
@@ -510,7 +508,7 @@ namespace SynchronizationNS
             string nuovohash="";
             string nuovoGuid="";
 
-            string StringaDB = Settings1.Default.StringaDB;
+            string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
             bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
@@ -545,7 +543,7 @@ namespace SynchronizationNS
         {
             string nuovohash = "";
             string nuovoGuid = "";
-            string StringaDB = Settings1.Default.StringaDB;
+            string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
@@ -637,7 +635,7 @@ namespace SynchronizationNS
             // per-user work does not hold this connection.
             using (SqlConnection connection = new SqlConnection())
             {
-                connection.ConnectionString = Settings1.Default.StringaDB;
+                connection.ConnectionString = Settings.Default.StringaDB;
                 connection.Open();
                 using (SqlCommand command = new SqlCommand())
                 {
@@ -683,7 +681,7 @@ namespace SynchronizationNS
         /// </summary>
         public void AggiornaCalendarioDaSM(string UtenteID, string PeritoID)
         {
-            string StringaDB = Settings1.Default.StringaDB;
+            string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
             bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
@@ -703,7 +701,7 @@ namespace SynchronizationNS
         /// </summary>
         private void EseguiAggiornamento(string UtenteID, string UsernameSM, string PasswordSM, string EmailSM)
         {
-            string StringaDB = Settings1.Default.StringaDB;
+            string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
 
             resultRequestList[] MyStruct = RichiediCalendario(UsernameSM, PasswordSM, EmailSM);
@@ -1442,7 +1440,7 @@ namespace SynchronizationNS
             string nuovohash = "";
             string nuovoGuid = "";
 
-            string StringaDB = Settings1.Default.StringaDB;
+            string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
             bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
@@ -1485,7 +1483,7 @@ namespace SynchronizationNS
             string nuovohash = "";
             string nuovoGuid = "";
 
-            string StringaDB = Settings1.Default.StringaDB;
+            string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
             bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
@@ -1530,7 +1528,7 @@ namespace SynchronizationNS
             string nuovohash = "";
             string nuovoGuid = "";
 
-            string StringaDB = Settings1.Default.StringaDB;
+            string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
@@ -1612,7 +1610,7 @@ namespace SynchronizationNS
             string nuovohash = "";
             string nuovoGuid = "";
 
-            string StringaDB = Settings1.Default.StringaDB;
+            string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
