@@ -6,7 +6,6 @@ using MyFunction_Class;
 using AppuntamentiSync;
 using System.Linq;
 using AppuntamentiSync.Properties;
-using System.IO;
 using System.Globalization;
 using AppuntamentiSync.smartermail.svcuseradmin;
 using AppuntamentiSync.smartermail.svcoutlookaddin;
@@ -23,12 +22,9 @@ namespace SynchronizationNS
     /// </summary>
     public class SynchronizationClass
     {
-        private FileStream ostrm;
-        private StreamWriter writer;
         private Class_Function MyFunction = new Class_Function();
         private smartermail.svcuseradmin.svcUserAdmin objUsers = new smartermail.svcuseradmin.svcUserAdmin();
         private smartermail.svcoutlookaddin.svcOutlookAddin objOutlook = new smartermail.svcoutlookaddin.svcOutlookAddin();
-        private System.IO.TextWriter oldOut = Console.Out;
 
         /// <summary>
         /// Adds a contact whose fields are the parallel arrays myKey and myVal, plus a trailing
