@@ -34,7 +34,6 @@ namespace SynchronizationNS
         public string AggiungiContatto(string username, string password, string owner, string[] myKey, string[] myVal, string guid)
         {
             smartermail.svcoutlookaddin.ExContactItem exContact = new smartermail.svcoutlookaddin.ExContactItem();
-            smartermail.svcoutlookaddin.AddContactResult addContactResult = new smartermail.svcoutlookaddin.AddContactResult();
             // Both arrays are one slot longer than myKey so the "guid" pair can go in the last
             // position.
             string[] key1 = new string[myKey.Length + 1];
@@ -50,11 +49,11 @@ namespace SynchronizationNS
             key1[myKey.Length] = "guid";
             // The index myVal.Length is the same slot as myKey.Length only when both arrays have
             // the same length. The guid value is encoded like every other value.
-            val1[myVal.Length] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(guid)).ToString();
+            val1[myVal.Length] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(guid));
 
             exContact.key = key1;
             exContact.val = val1;
-            addContactResult = objOutlook.AddContactEx(username, password, owner, exContact);
+            smartermail.svcoutlookaddin.AddContactResult addContactResult = objOutlook.AddContactEx(username, password, owner, exContact);
             return addContactResult.Message;
         }
         /// <summary>
@@ -75,9 +74,6 @@ namespace SynchronizationNS
             string ret = "ERRORE";
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
-            // The list is created again here, so it holds only @Id_Utente for the four lookups
-            // below.
-            ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
             bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
             if (VecchioOutlook)
@@ -102,14 +98,10 @@ namespace SynchronizationNS
         /// </summary>
         private string[][] OttieniContatto(string username, string password, string owner, string guid)
         {
-            string[] key1 = new string[0];
-            string[] val1 = new string[0];
             string[][] result = new string[2][] { new string[0], new string[0] };
 
-            key1 = objOutlook.GetContactEx(username, password, owner, guid).ExContact.key;
-            val1 = objOutlook.GetContactEx(username, password, owner, guid).ExContact.val;
-            result[0] = key1;
-            result[1] = val1;
+            result[0] = objOutlook.GetContactEx(username, password, owner, guid).ExContact.key;
+            result[1] = objOutlook.GetContactEx(username, password, owner, guid).ExContact.val;
             return result;
         }
 
@@ -147,8 +139,7 @@ namespace SynchronizationNS
         /// </summary>
         public string OttieniHashContatto(string username, string password, string owner, string guid)
         {
-            smartermail.svcoutlookaddin.GetContactResult getContactResult = new smartermail.svcoutlookaddin.GetContactResult();
-            getContactResult = objOutlook.GetContactEx(username, password, owner, guid);
+            smartermail.svcoutlookaddin.GetContactResult getContactResult = objOutlook.GetContactEx(username, password, owner, guid);
             return getContactResult.Hash;
         }
 
@@ -210,7 +201,6 @@ namespace SynchronizationNS
         public string AggiungiCalendario(string username, string password, string owner, string[] myKey, string[] myVal, string guid)
         {
             smartermail.svcoutlookaddin.ExCalendarItem exCalendar = new smartermail.svcoutlookaddin.ExCalendarItem();
-            smartermail.svcoutlookaddin.AddCalendarResult addCalendarResult = new smartermail.svcoutlookaddin.AddCalendarResult();
             string[] key1 = new string[myKey.Length + 1];
             string[] val1 = new string[myKey.Length + 1];
             for (int i = 0; i < myKey.Length; i++)
@@ -219,11 +209,11 @@ namespace SynchronizationNS
                 val1[i] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(myVal[i]));
             }
             key1[myKey.Length] = "guid";
-            val1[myVal.Length] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(guid)).ToString();
+            val1[myVal.Length] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(guid));
 
             exCalendar.key = key1;
             exCalendar.val = val1;
-            addCalendarResult = objOutlook.AddCalendarEx(username, password, owner, exCalendar);
+            smartermail.svcoutlookaddin.AddCalendarResult addCalendarResult = objOutlook.AddCalendarEx(username, password, owner, exCalendar);
             return addCalendarResult.Message;
         }
         /// <summary>
@@ -247,14 +237,11 @@ namespace SynchronizationNS
         /// </summary>
         public string[][] OttieniCalendario(string username, string password, string owner, string guid)
         {
-            string[] key1 = new string[0];
-            string[] val1 = new string[0];
             string[][] result = new string[2][] { new string[0], new string[0]};
 
-            smartermail.svcoutlookaddin.GetCalendarResult getCalendarResult = new smartermail.svcoutlookaddin.GetCalendarResult();
-            getCalendarResult = objOutlook.GetCalendarEx(username, password, owner, guid);
-            key1 = getCalendarResult.ExCalendar.key;
-            val1 = getCalendarResult.ExCalendar.val;
+            smartermail.svcoutlookaddin.GetCalendarResult getCalendarResult = objOutlook.GetCalendarEx(username, password, owner, guid);
+            string[] key1 = getCalendarResult.ExCalendar.key;
+            string[] val1 = getCalendarResult.ExCalendar.val;
             if (key1 != null && val1 != null)
             {
                 for (int i = 0; i < val1.Length; i++)
@@ -278,8 +265,7 @@ namespace SynchronizationNS
         /// </summary>
         public string OttieniHashCalendario(string username, string password, string owner, string guid)
         {
-            smartermail.svcoutlookaddin.GetCalendarResult getCalendarResult = new smartermail.svcoutlookaddin.GetCalendarResult();
-            getCalendarResult = objOutlook.GetCalendarEx(username, password, owner, guid);
+            smartermail.svcoutlookaddin.GetCalendarResult getCalendarResult = objOutlook.GetCalendarEx(username, password, owner, guid);
             return getCalendarResult.Hash;
         }
 
@@ -310,7 +296,6 @@ namespace SynchronizationNS
         public string AggiungiNote(string username, string password, string owner, string[] myKey, string[] myVal, string guid)
         {
             smartermail.svcoutlookaddin.ExNoteItem exNote = new smartermail.svcoutlookaddin.ExNoteItem();
-            smartermail.svcoutlookaddin.AddNoteResult addNoteResult = new smartermail.svcoutlookaddin.AddNoteResult();
             string[] key1 = new string[myKey.Length + 1];
             string[] val1 = new string[myKey.Length + 1];
 
@@ -320,11 +305,11 @@ namespace SynchronizationNS
                 val1[i] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(myVal[i]));
             }
             key1[myKey.Length] = "guid";
-            val1[myVal.Length] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(guid)).ToString();
+            val1[myVal.Length] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(guid));
 
             exNote.key = key1;
             exNote.val = val1;
-            addNoteResult = objOutlook.AddNoteEx(username, password, owner, exNote);
+            smartermail.svcoutlookaddin.AddNoteResult addNoteResult = objOutlook.AddNoteEx(username, password, owner, exNote);
             return addNoteResult.Message;
         }
         public string AggiungiNote(string username, string password, string owner, string[] myKey, string[] myVal)
@@ -344,14 +329,10 @@ namespace SynchronizationNS
         /// </summary>
         public string[][] OttieniNote(string username, string password, string owner, string guid)
         {
-            string[] key1 = new string[0];
-            string[] val1 = new string[0];
             string[][] result = new string[2][] { new string[0], new string[0] };
 
-            key1 = objOutlook.GetNoteEx(username, password, owner, guid).ExNote.key;
-            val1 = objOutlook.GetNoteEx(username, password, owner, guid).ExNote.val;
-            result[0] = key1;
-            result[1] = val1;
+            result[0] = objOutlook.GetNoteEx(username, password, owner, guid).ExNote.key;
+            result[1] = objOutlook.GetNoteEx(username, password, owner, guid).ExNote.val;
             return result;
         }
 
@@ -387,12 +368,11 @@ namespace SynchronizationNS
                 val1[i] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(myVal[i]));
             }
             key1[myKey.Length] = "guid";
-            val1[myVal.Length] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(guid)).ToString();
+            val1[myVal.Length] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(guid));
 
             exTask.key = key1;
             exTask.val = val1;
-            smartermail.svcoutlookaddin.AddTaskResult result = new smartermail.svcoutlookaddin.AddTaskResult();
-            result = objOutlook.AddTaskEx(username, password, owner, exTask);
+            smartermail.svcoutlookaddin.AddTaskResult result = objOutlook.AddTaskEx(username, password, owner, exTask);
             return result.Message;
         }
         public string AggiungiTask(string username, string password, string owner, string[] myKey, string[] myVal)
@@ -406,14 +386,10 @@ namespace SynchronizationNS
         }
         public string[][] OttieniTask(string username, string password, string owner, string guid)
         {
-            string[] key1 = new string[0];
-            string[] val1 = new string[0];
             string[][] result = new string[2][] { new string[0], new string[0]};
 
-            key1 = objOutlook.GetTaskEx(username, password, owner, guid).ExTask.key;
-            val1 = objOutlook.GetTaskEx(username, password, owner, guid).ExTask.val;
-            result[0] = key1;
-            result[1] = val1;
+            result[0] = objOutlook.GetTaskEx(username, password, owner, guid).ExTask.key;
+            result[1] = objOutlook.GetTaskEx(username, password, owner, guid).ExTask.val;
             return result;
         }
 
@@ -478,7 +454,6 @@ namespace SynchronizationNS
                 return -98;
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
-            ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", Utente));
             bool SincronizzaSM = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
             if (!SincronizzaSM)
@@ -541,7 +516,6 @@ namespace SynchronizationNS
             string nuovoGuid = "";
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
-            ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
             bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
             if (VecchioOutlook)
@@ -554,11 +528,8 @@ namespace SynchronizationNS
                     smartermail.svcoutlookaddin.LoginResult loginResult = objOutlook.Login(UsernameSM, PasswordSM);
                     if (loginResult.Result == true)
                     {
-                        string[][] myResult = new string[2][] { new string[0], new string[0] };
-                        myResult = OttieniContatto(UsernameSM, PasswordSM, EmailSM, GuidContatto);
+                        string[][] myResult = OttieniContatto(UsernameSM, PasswordSM, EmailSM, GuidContatto);
 
-                        string[] myKey = key;
-                        string[] myVal = val;               
                         string[] key1 = myResult[0];
                         string[] val1 = myResult[1];
 
@@ -568,16 +539,16 @@ namespace SynchronizationNS
                         {
                             // After the inner loop, k is the index of the matching caller key, or
                             // -1 when the last key was checked without a match. For example, with
-                            // myKey {"name","email"} and server key "EMAIL", k ends at 1.
+                            // key {"name","email"} and server key "EMAIL", k ends at 1.
                             int k = 0;
                             string myValore = myResult[0][i];
-                            foreach (string itm in myKey)
+                            foreach (string itm in key)
                             {
                                 if (itm.ToLower().Equals(myValore.ToLower()))
                                 {
                                     break;
                                 }
-                                if (k == myKey.Length - 1)
+                                if (k == key.Length - 1)
                                     k = -1;
                                 else
                                     k++;
@@ -586,7 +557,7 @@ namespace SynchronizationNS
                             // they are decoded here, because AggiungiContatto encodes every value
                             // again.
                             if (k >= 0)
-                                val1[i] = myVal[k];
+                                val1[i] = val[k];
                             else
                                 val1[i] = Decodifica(val1[i]);
                         }
@@ -663,7 +634,7 @@ namespace SynchronizationNS
                 TimeSpan ts;
                 // The credentials are passed exactly as stored. This path does not check for empty
                 // values before calling the server.
-                EseguiAggiornamento(item.Id_Utente.ToString() ?? "", item.Username, item.Password, item.Email);
+                EseguiAggiornamento(item.Id_Utente.ToString(), item.Username, item.Password, item.Email);
                 stopWatch.Stop();
                 ts = stopWatch.Elapsed;
                 Console.WriteLine(string.Format("{0} - FINE - utente: {1} - username: {2} - durata: ", DateTime.Now, item.Id_Utente, item.Username) +
@@ -713,10 +684,8 @@ namespace SynchronizationNS
                                     hash = gru.Key,
                                     guids = gru.ToList()
                                 };
-            int numGruppo = 0;
             foreach (var grp in queryGuidDoppi)
             {
-                numGruppo++;
                 if (grp.guids.Count > 1)
                 {
                     DateTime startDate = new DateTime();
@@ -790,8 +759,8 @@ namespace SynchronizationNS
                         // recurring flag all match the reference. Same-hash events that differ in
                         // any of these are kept.
                         if (startDate1.Equals(startDate)) {
-                            if ((subject1.Equals(subject)) && (endDate1.Equals(endDate)) && (descrizione1.Equals(descrizione)) && (recurring1.Equals(recurring)) && (recurring.Equals(recurring1))) {
-                                string retXXXXX = EliminaCalendario(UsernameSM, PasswordSM, EmailSM, grp.guids[c]);
+                            if ((subject1.Equals(subject)) && (endDate1.Equals(endDate)) && (descrizione1.Equals(descrizione)) && (recurring1.Equals(recurring))) {
+                                EliminaCalendario(UsernameSM, PasswordSM, EmailSM, grp.guids[c]);
                                 Console.WriteLine(string.Format("{0} - Duplicati per ", DateTime.Now) + UsernameSM + " - guid: " + grp.guids[c] + " - date: " + startDate.ToString() + " - subject: " + subject);
                             }
                         }
@@ -841,7 +810,6 @@ namespace SynchronizationNS
                         {
                             while (Reader.Read())
                             {
-                                string myHashApp = Reader["Hash"]?.ToString() ?? "";
                                 string Guid = Reader["Guid"]?.ToString() ?? "";
                                 string Id_Appuntamento = Reader["Id_Appuntamento"]?.ToString() ?? "";
                                 bool trovato = true;
@@ -959,7 +927,7 @@ namespace SynchronizationNS
                                     string descrizioneDiario = "Sopralluogo del " + dtInizio.ToString("dd/MM/yyyy") + " ore " + dtInizio.ToString("HH:mm") + " con il danneggiato " + nomedanneg + " eliminato da dispositivo di terze parti";
                                     // The diary text records the date and time of the removed
                                     // inspection and the name of the Danneggiato.
-                                    MyFunction.SalvaDiario(descrizioneDiario, "", Id_Sinistro.ToString() ?? "", UtenteID, "sopralluogo", StringaDB);
+                                    MyFunction.SalvaDiario(descrizioneDiario, "", Id_Sinistro.ToString(), UtenteID, "sopralluogo", StringaDB);
 
                                     if (EliminaDataSinistro)
                                     {
@@ -1074,7 +1042,6 @@ namespace SynchronizationNS
                                 // summer is stored as 10:00. The outgoing methods subtract the
                                 // same amount.
                                 TimeSpan addition = TimeSpan.FromMinutes(60);
-                                TimeSpan subtraction = TimeSpan.FromMinutes(60);
                                 if (TimeZoneInfo.Local.IsDaylightSavingTime(startDate)) //SE SIAMO IN DST +2
                                     addition = TimeSpan.FromMinutes(120);
                                 startDate= startDate.Add(addition);
@@ -1096,7 +1063,7 @@ namespace SynchronizationNS
                             string DataSopr = "";
                             string InizioSopr = "";
                             string FineSopr = "";
-                            string Id_Appuntamento = ListaAppuntementi[indexSM].id_appuntamento.ToString() ?? "";
+                            string Id_Appuntamento = ListaAppuntementi[indexSM].id_appuntamento.ToString();
                             // The inspection fields are taken from the already shifted times.
                             DataSopr = startDate.ToString("yyyyMMdd");
                             InizioSopr = startDate.ToString("HHmm");
@@ -1224,7 +1191,7 @@ namespace SynchronizationNS
                 // daysofweek is a bit mask: 1 Sunday, 2 Monday, 4 Tuesday, 8 Wednesday, 16
                 // Thursday, 32 Friday, 64 Saturday. For example, 42 = 32+8+2 gives Friday,
                 // Wednesday and Monday. Bits are removed from the highest down until none remain.
-                int diaSett = (int)daysofweek;
+                int diaSett = daysofweek;
                 while (diaSett > 0)
                 {
                     if ((diaSett - 64) >= 0)
@@ -1526,7 +1493,6 @@ namespace SynchronizationNS
 
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
-            ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
             bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
             if (VecchioOutlook)
@@ -1539,26 +1505,13 @@ namespace SynchronizationNS
                     smartermail.svcoutlookaddin.LoginResult loginResult = objOutlook.Login(UsernameSM, PasswordSM);
                     if (loginResult.Result == true)
                     {
-                        string[][] myResult = new string[2][] { new string[0], new string[0] };
-
                         TimeSpan subtraction = TimeSpan.FromMinutes(-60);
                         if (TimeZoneInfo.Local.IsDaylightSavingTime(Inizio)) //SE SIAMO IN DST +2
                             subtraction = TimeSpan.FromMinutes(-120);
                         string strInizio = Inizio.Add(subtraction).ToString("MM/dd/yyyy HH:mm");
                         string strFine = Fine.Add(subtraction).ToString("MM/dd/yyyy HH:mm");
 
-                        myResult = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, GuidAppuntamento);
-                        string[] key_data;
-                        string[] val_data;
-                        if ((Oggetto.Length > 0)&&(Descrizione.Length > 0)&&(Luogo.Length>0)) {
-                            key_data = new string[] { "subject", "location", "startDate", "endDate", "description" };
-                            val_data = new string[] { Oggetto, Luogo, strInizio, strFine, Descrizione };
-                        }
-                        else
-                        {
-                            key_data = new string[] { "startDate", "endDate" };
-                            val_data = new string[] { strInizio, strFine };
-                        }
+                        string[][] myResult = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, GuidAppuntamento);
 
                         // Only keys already on the server event are changed, so a key missing
                         // there is not added by this edit.
@@ -1608,7 +1561,6 @@ namespace SynchronizationNS
 
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
-            ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
             bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
             if (VecchioOutlook)
@@ -1621,32 +1573,12 @@ namespace SynchronizationNS
                     smartermail.svcoutlookaddin.LoginResult loginResult = objOutlook.Login(UsernameSM, PasswordSM);
                     if (loginResult.Result == true)
                     {
-                        string[][] myResult = new string[2][] { new string[0], new string[0] };
-
                         TimeSpan subtraction = TimeSpan.FromMinutes(-60);
                         if (TimeZoneInfo.Local.IsDaylightSavingTime(Inizio)) //SE SIAMO IN DST +2
                             subtraction = TimeSpan.FromMinutes(-120);
                         string strInizio = Inizio.Add(subtraction).ToString("MM/dd/yyyy HH:mm");
                         string strFine = Fine.Add(subtraction).ToString("MM/dd/yyyy HH:mm");
-                        myResult = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, GuidAppuntamento);
-                        string[] key_data;
-                        string[] val_data;
-                        if ((Oggetto.Length > 0) && (Descrizione.Length > 0) && (Luogo.Length > 0))
-                        {
-                            key_data = new string[] { "subject", "location", "startDate", "endDate", "description", "recurring","daily","weekly","monthly","yearly","monthyear",
-                            "interval","occurrences","dayofmonth","daysofweek","nthday","setpos","until"
-                            };
-                            val_data = new string[] { Oggetto, Luogo, strInizio, strFine, Descrizione, recurring.ToString(),daily.ToString(),weekly.ToString(),monthly.ToString(), yearly.ToString(), monthyear.ToString(), interval.ToString(), occurrences.ToString(),
-                        dayofmonth.ToString(), daysofweek.ToString(), nthday.ToString(), setpos.ToString(), until.ToString()};
-                        }
-                        else
-                        {
-                            key_data = new string[] { "startDate", "endDate", "recurring", "daily", "weekly", "monthly", "yearly", "monthyear",
-                            "interval","occurrences","dayofmonth","daysofweek","nthday","setpos","until"
-                            };
-                            val_data = new string[] { strInizio, strFine, recurring.ToString(),daily.ToString(),weekly.ToString(),monthly.ToString(), yearly.ToString(), monthyear.ToString(), interval.ToString(), occurrences.ToString(),
-                        dayofmonth.ToString(), daysofweek.ToString(), nthday.ToString(), setpos.ToString(), until.ToString()};
-                        }
+                        string[][] myResult = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, GuidAppuntamento);
 
                         string[] key = myResult[0];
                         string[] val = myResult[1];
