@@ -75,8 +75,8 @@ namespace SynchronizationNS
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
-            bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
-            if (VecchioOutlook)
+            bool SincronizzaSM = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
+            if (SincronizzaSM)
             {
                 string UsernameSM = MyFunction.EseguiScalarQueryParameters("SELECT UsernameSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
                 string PasswordSM = MyFunction.EseguiScalarQueryParameters("SELECT PasswordSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
@@ -115,8 +115,8 @@ namespace SynchronizationNS
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
-            bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
-            if (VecchioOutlook)
+            bool SincronizzaSM = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
+            if (SincronizzaSM)
             {
                 string UsernameSM = MyFunction.EseguiScalarQueryParameters("SELECT UsernameSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
                 string PasswordSM = MyFunction.EseguiScalarQueryParameters("SELECT PasswordSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
@@ -173,8 +173,8 @@ namespace SynchronizationNS
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
-            bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
-            if (VecchioOutlook)
+            bool SincronizzaSM = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
+            if (SincronizzaSM)
             {
                 string UsernameSM = MyFunction.EseguiScalarQueryParameters("SELECT UsernameSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
                 string PasswordSM = MyFunction.EseguiScalarQueryParameters("SELECT PasswordSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
@@ -482,8 +482,8 @@ namespace SynchronizationNS
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
-            bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
-            if (VecchioOutlook)
+            bool SincronizzaSM = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
+            if (SincronizzaSM)
             {
                 string UsernameSM = MyFunction.EseguiScalarQueryParameters("SELECT UsernameSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
                 string PasswordSM = MyFunction.EseguiScalarQueryParameters("SELECT PasswordSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
@@ -517,8 +517,8 @@ namespace SynchronizationNS
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
-            bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
-            if (VecchioOutlook)
+            bool SincronizzaSM = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
+            if (SincronizzaSM)
             {
                 string UsernameSM = MyFunction.EseguiScalarQueryParameters("SELECT UsernameSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
                 string PasswordSM = MyFunction.EseguiScalarQueryParameters("SELECT PasswordSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
@@ -651,8 +651,8 @@ namespace SynchronizationNS
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
-            bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
-            if (VecchioOutlook)
+            bool SincronizzaSM = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
+            if (SincronizzaSM)
             {
                 string UsernameSM = MyFunction.EseguiScalarQueryParameters("SELECT UsernameSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
                 string PasswordSM = MyFunction.EseguiScalarQueryParameters("SELECT PasswordSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
@@ -671,13 +671,13 @@ namespace SynchronizationNS
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
 
-            resultRequestList[] MyStruct = RichiediCalendario(UsernameSM, PasswordSM, EmailSM);
-            if (MyStruct == null)
+            resultRequestList[] EventiSM = RichiediCalendario(UsernameSM, PasswordSM, EmailSM);
+            if (EventiSM == null)
                 return;
 
             // Server events that share a hash are candidates for duplicates. Groups with a single
             // guid are skipped.
-            var queryGuidDoppi = from calendarEvent in MyStruct.AsQueryable()
+            var queryGuidDoppi = from calendarEvent in EventiSM.AsQueryable()
                                 group calendarEvent.Guid by calendarEvent.Hash into gru
                                 select new
                                 {
@@ -713,9 +713,9 @@ namespace SynchronizationNS
 
                     // Only the first guid, the one the loop below keeps, is read into the
                     // reference fields.
-                    foreach(var calguied in grp.guids.Take(1))
+                    foreach(var calGuid in grp.guids.Take(1))
                     {
-                        string[][] myResultDoppi = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, calguied);
+                        string[][] myResultDoppi = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, calGuid);
                         for (int iq = 0; iq < myResultDoppi[0].Length; iq++)
                         {
                             // startDate and endDate must have exactly the form "MM/dd/yyyy
@@ -771,11 +771,11 @@ namespace SynchronizationNS
 
             // The list is fetched again so the matching below does not see events removed as
             // duplicates.
-            MyStruct = RichiediCalendario(UsernameSM, PasswordSM, EmailSM);
+            EventiSM = RichiediCalendario(UsernameSM, PasswordSM, EmailSM);
 
-            if (MyStruct == null)
+            if (EventiSM == null)
                 return;
-            Console.WriteLine("Eventi per utente " + UsernameSM + ":" + MyStruct.Length);
+            Console.WriteLine("Eventi per utente " + UsernameSM + ":" + EventiSM.Length);
             // Only local appointments starting no earlier than 40 days ago and ending no later
             // than 10 days ahead are candidates for deletion. Rows outside this window are never
             // removed by this step.
@@ -818,7 +818,7 @@ namespace SynchronizationNS
                                 // is marked for deletion, only when the guid is absent from the
                                 // server.
                                 resultRequestList resultItem = Array.Find(
-                                    MyStruct,
+                                    EventiSM,
                                     element => element.Guid.Equals(Guid)
                                 );
                                 if (resultItem.Guid != null)
@@ -957,7 +957,7 @@ namespace SynchronizationNS
                     MyFunction.EseguiQueryParameters(strEliminaAppuntamenti, ListParametri, StringaDB);
                 }
 
-                List<appuntamentiUtente> ListaAppuntementi = new List<appuntamentiUtente>();
+                List<appuntamentiUtente> ListaAppuntamenti = new List<appuntamentiUtente>();
                 using (SqlCommand commandInit = new SqlCommand())
                 {
                     string evento;
@@ -973,7 +973,7 @@ namespace SynchronizationNS
                     {
                         while (Reader.Read())
                         {
-                            ListaAppuntementi.Add(new appuntamentiUtente
+                            ListaAppuntamenti.Add(new appuntamentiUtente
                             {
                                 id_appuntamento = MyFunction.parseIntNoError(Reader["Id_Appuntamento"]?.ToString() ?? ""),
                                 guid = Reader["guid"]?.ToString() ?? "",
@@ -985,7 +985,7 @@ namespace SynchronizationNS
 
                 // Each server event is either updated (known guid with a different hash), left
                 // alone (same hash) or inserted (unknown guid).
-                for (int i1 = 0; i1 < MyStruct.Length; i1++)
+                for (int i1 = 0; i1 < EventiSM.Length; i1++)
                 {
                     DateTime startDate = new DateTime();
                     DateTime endDate = new DateTime();
@@ -1007,14 +1007,14 @@ namespace SynchronizationNS
                     DateTime until = new DateTime();
 
                     //Vediamo se già c'è la guid sul vs DB
-                    int indexSM = ListaAppuntementi.FindIndex(itm => itm.guid.Equals(MyStruct[i1].Guid));
+                    int indexSM = ListaAppuntamenti.FindIndex(itm => itm.guid.Equals(EventiSM[i1].Guid));
                     if (indexSM >= 0)
                     {
                         // An equal hash means nothing changed on the server, so no fields are read
                         // for that event.
-                        if (!MyStruct[i1].Hash.Equals(ListaAppuntementi[indexSM].hash))
+                        if (!EventiSM[i1].Hash.Equals(ListaAppuntamenti[indexSM].hash))
                         {
-                            string[][] myResult = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, MyStruct[i1].Guid);
+                            string[][] myResult = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, EventiSM[i1].Guid);
                             for (int i = 0; i < myResult[0].Length; i++)
                             {
                                 if (myResult[0][i] == "startDate") startDate = DateTime.ParseExact(myResult[1][i], "MM/dd/yyyy HH:mm:ss", new CultureInfo("en-US"));
@@ -1063,7 +1063,7 @@ namespace SynchronizationNS
                             string DataSopr = "";
                             string InizioSopr = "";
                             string FineSopr = "";
-                            string Id_Appuntamento = ListaAppuntementi[indexSM].id_appuntamento.ToString();
+                            string Id_Appuntamento = ListaAppuntamenti[indexSM].id_appuntamento.ToString();
                             // The inspection fields are taken from the already shifted times.
                             DataSopr = startDate.ToString("yyyyMMdd");
                             InizioSopr = startDate.ToString("HHmm");
@@ -1074,13 +1074,13 @@ namespace SynchronizationNS
                                 ListParametri.Add(new SqlParameter("@Fine", endDate));
                                 ListParametri.Add(new SqlParameter("@Descrizione", descrizione));
                             ListParametri.Add(new SqlParameter("@RecurranceRule", regolaRicorrenza));
-                                ListParametri.Add(new SqlParameter("@Hash", MyStruct[i1].Hash));
-                            ListParametri.Add(new SqlParameter("@Guid", MyStruct[i1].Guid));
+                                ListParametri.Add(new SqlParameter("@Hash", EventiSM[i1].Hash));
+                            ListParametri.Add(new SqlParameter("@Guid", EventiSM[i1].Guid));
                             string query;
                             // The row is matched on Guid, so every local row with this guid is
                             // updated.
                             query = "UPDATE Appuntamenti SET subject=@subject, Inizio=@Inizio, Fine=@Fine, Descrizione=@Descrizione, RecurranceRule=@RecurranceRule, Hash=@Hash WHERE Guid=@Guid";
-                                Console.WriteLine(string.Format("{0} - aggiornato appuntamento Guid: {1} - subject:{2} - inizio: {3} - Fine: {4} - Hash: {5} ", DateTime.Now, MyStruct[i1].Guid, subject, startDate.ToString(), endDate.ToString(), MyStruct[i1].Hash));
+                                Console.WriteLine(string.Format("{0} - aggiornato appuntamento Guid: {1} - subject:{2} - inizio: {3} - Fine: {4} - Hash: {5} ", DateTime.Now, EventiSM[i1].Guid, subject, startDate.ToString(), endDate.ToString(), EventiSM[i1].Hash));
                             MyFunction.EseguiQueryParameters(query, ListParametri, StringaDB);
 
 
@@ -1100,7 +1100,7 @@ namespace SynchronizationNS
                     }
                     else
                     {
-                        string[][] myResult = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, MyStruct[i1].Guid);
+                        string[][] myResult = OttieniCalendario(UsernameSM, PasswordSM, EmailSM, EventiSM[i1].Guid);
                         for (int i = 0; i < myResult[0].Length; i++)
                         {
                             if (myResult[0][i] == "startDate") startDate = DateTime.ParseExact(myResult[1][i], "MM/dd/yyyy HH:mm:ss", new CultureInfo("en-US"));
@@ -1150,14 +1150,14 @@ namespace SynchronizationNS
                         ListParametri.Add(new SqlParameter("@Descrizione", descrizione));
                         ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
                         ListParametri.Add(new SqlParameter("@RecurrenceRule", regolaRicorrenza));
-                        ListParametri.Add(new SqlParameter("@Guid", MyStruct[i1].Guid));
-                        ListParametri.Add(new SqlParameter("@Hash", MyStruct[i1].Hash));
+                        ListParametri.Add(new SqlParameter("@Guid", EventiSM[i1].Guid));
+                        ListParametri.Add(new SqlParameter("@Hash", EventiSM[i1].Hash));
                         // Rows created from the server get Id_TipoAppuntamento 2 and no
                         // Danneggiato, so the deletion filter above applies to them when
                         // EliminaAncheSopralluogo is not set.
                         ListParametri.Add(new SqlParameter("@Id_TipoAppuntamento", "2"));
                         string query = "INSERT INTO Appuntamenti (Subject, Inizio, Fine, Descrizione, Id_Utente, RecurranceRule, Guid, Hash, Id_TipoAppuntamento) VALUES (@subject, @startDate, @endDate, @Descrizione, @Id_Utente, @RecurrenceRule, @Guid, @Hash, @Id_TipoAppuntamento)";
-                        Console.WriteLine(string.Format("{0} - aggiunto appuntamento Guid: {1} - subject:{2} - inizio: {3} - Fine: {4} - Hash: {5} ", DateTime.Now, MyStruct[i1].Guid, subject, startDate.ToString(), endDate.ToString(), MyStruct[i1].Hash));
+                        Console.WriteLine(string.Format("{0} - aggiunto appuntamento Guid: {1} - subject:{2} - inizio: {3} - Fine: {4} - Hash: {5} ", DateTime.Now, EventiSM[i1].Guid, subject, startDate.ToString(), endDate.ToString(), EventiSM[i1].Hash));
                         MyFunction.EseguiQueryParameters(query, ListParametri, StringaDB);
                     }
                 }
@@ -1406,8 +1406,8 @@ namespace SynchronizationNS
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
-            bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
-            if (VecchioOutlook)
+            bool SincronizzaSM = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
+            if (SincronizzaSM)
             {
                 string UsernameSM = MyFunction.EseguiScalarQueryParameters("SELECT UsernameSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
                 string PasswordSM = MyFunction.EseguiScalarQueryParameters("SELECT PasswordSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
@@ -1449,8 +1449,8 @@ namespace SynchronizationNS
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
-            bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
-            if (VecchioOutlook)
+            bool SincronizzaSM = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
+            if (SincronizzaSM)
             {
                 string UsernameSM = MyFunction.EseguiScalarQueryParameters("SELECT UsernameSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
                 string PasswordSM = MyFunction.EseguiScalarQueryParameters("SELECT PasswordSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
@@ -1494,8 +1494,8 @@ namespace SynchronizationNS
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
-            bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
-            if (VecchioOutlook)
+            bool SincronizzaSM = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
+            if (SincronizzaSM)
             {
                 string UsernameSM = MyFunction.EseguiScalarQueryParameters("SELECT UsernameSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
                 string PasswordSM = MyFunction.EseguiScalarQueryParameters("SELECT PasswordSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
@@ -1562,8 +1562,8 @@ namespace SynchronizationNS
             string StringaDB = Settings.Default.StringaDB;
             List<SqlParameter> ListParametri = new List<SqlParameter>();
             ListParametri.Add(new SqlParameter("@Id_Utente", UtenteID));
-            bool VecchioOutlook = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
-            if (VecchioOutlook)
+            bool SincronizzaSM = MyFunction.parseBoolNoError(MyFunction.EseguiScalarQueryParameters("SELECT SincronizzaSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB));
+            if (SincronizzaSM)
             {
                 string UsernameSM = MyFunction.EseguiScalarQueryParameters("SELECT UsernameSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
                 string PasswordSM = MyFunction.EseguiScalarQueryParameters("SELECT PasswordSM FROM Utenti WHERE Id_Utente=@Id_Utente", ListParametri, StringaDB);
