@@ -179,8 +179,8 @@ namespace myUDF_Class
                     cReturn = "FileHTML.png";
                 }
                 // The checks are not exclusive and later matches overwrite earlier ones. ".DOC"
-                // also matches ".DOCX", and "a.pdf.zip" ends as FileZIP.png because ZIP is tested
-                // earlier.
+                // also matches ".DOCX", and "a.pdf.zip" ends as FilePDF.png because PDF is tested
+                // after ZIP.
                 if (cFile.IndexOf(".DOC") > 0)
                 {
                     cReturn = "FileDOC.png";
